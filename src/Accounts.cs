@@ -2,7 +2,6 @@ using log4net;
 using log4net.Config;
 using log4net.Repository.Hierarchy;
 using Microsoft.Office.Interop.Outlook;
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using System;
 using System.Collections.Generic;
 

@@ -34,9 +34,7 @@ namespace OutlookAddIn1
                 // null.
                 if (ns != null)
                 {
-                    // The MAPI helper is a COM object created by class ID; if it is not registered
-                    // this throws and the catch below logs it, leaving the list empty.
-                    var _info = (OutlookAccountLib.MapiInfo)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("305F000B-B8A9-41A0-984D-D7CAB5E2A95A")));
+                    var _info = new OutlookAccountLib.MapiInfo();
 
                     // Outlook collections are 1-based, so the loop runs from 1 to Count inclusive.
                     for (int i = 1; i <= ns.Accounts.Count; i++)

@@ -3,8 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
 using OutlookAddIn1.Misc;
-using OutlookAddIn1.WebPortalData;
-using outlookPrimitiveDataTypes;
 using Exception = System.Exception;
 using Attachment = Microsoft.Office.Interop.Outlook.Attachment;
 using Recipients = Microsoft.Office.Interop.Outlook.Recipients;
@@ -14,7 +12,7 @@ namespace OutlookAddIn1
   /// <summary>
   /// Carries an identifier string along with the event.
   /// </summary>
-  public class OutlookEventArgs : EventArgs
+  public partial class OutlookEventArgs : EventArgs
   {
     public string _id;
   }
@@ -25,6 +23,7 @@ namespace OutlookAddIn1
     /// Constant identifier for this handler class.
     /// </summary>
     public const string _id = "Class A";
+    private ThisAddIn _parent;
     public void OnHandler1(object sender, OutlookEventArgs e)
     {
     }

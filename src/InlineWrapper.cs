@@ -40,6 +40,7 @@ namespace OutlookAddIn1
         bool _inhibitRecipientCallback = false;
         RecipientMgr _recipientMgr;
         FastLogger _fs;
+        Microsoft.Office.Tools.CustomTaskPane _taskPane;
 
         string _lastNonMemberString;
         System.Timers.Timer _timer;
@@ -626,7 +627,7 @@ namespace OutlookAddIn1
                 if (hasEC && hasNEC) {
                     if (_item.SendUsingAccount != null) {
                         long cachedID = GetAccountID(_item.SendUsingAccount);
-                        Account encryptedAccount = a.GetAccount(true);
+                        Microsoft.Office.Interop.Outlook.Account encryptedAccount = a.GetAccount(true);
                         if (GetAccountID(encryptedAccount) == cachedID) {
                             _encryptionOn = true;
                         } else {
@@ -834,7 +835,7 @@ namespace OutlookAddIn1
             if (disposed) return;
             Accounts a;
             if (Global._gAccounts.TryGetValue(_startingAccount, out a)) {
-                Account accountToSend = null;
+                Microsoft.Office.Interop.Outlook.Account accountToSend = null;
                 if (_encryptionOn == true) {
                     accountToSend = a.GetAccount(true);
                 } else {
@@ -869,7 +870,7 @@ namespace OutlookAddIn1
 
         private long GetCurrentSelectedAccountId() {
             if (disposed) return -1;
-            Account currentSelectedAccount = _item.SendUsingAccount;
+            Microsoft.Office.Interop.Outlook.Account currentSelectedAccount = _item.SendUsingAccount;
             return GetAccountID(currentSelectedAccount);
         }
 

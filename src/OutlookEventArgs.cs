@@ -6,7 +6,7 @@ namespace OutlookAddIn1
     /// Carries the mail item from a mail event; the private setter means only the constructor sets
     /// it, and a null item is kept as given.
     /// </summary>
-    public class OutlookEventArgs : EventArgs
+    public partial class OutlookEventArgs : EventArgs
     {
         public OutlookEventArgs(Microsoft.Office.Interop.Outlook.MailItem mailItem)
         {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using OutlookAddIn1.Misc;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using cste = OutlookAddIn1.Constants;
 using System.Runtime.InteropServices;
 using System.Reflection;
 

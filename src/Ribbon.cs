@@ -16,7 +16,6 @@ using log4net.Core;
 using log4net.Config;
 using System.Reflection;
 using Microsoft.Win32;
-using outlookPrimitiveDataTypes;
 using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Outlook;
 using Microsoft.Office.Core;
@@ -40,6 +39,7 @@ namespace OutlookAddIn1
     /// </summary>
     private DateTime timerStarted { get; set; } = DateTime.UtcNow.AddYears(-1);
     private System.Timers.Timer _timerNoInspectorWrapper;
+    private ThisAddIn _addin;
     
     public Ribbon(ThisAddIn parent)
     {

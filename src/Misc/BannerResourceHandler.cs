@@ -17,6 +17,7 @@ namespace OutlookAddIn1.Misc
   public partial class BannerResourceHandler
   {
     private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+    private CustomTaskPane _taskPane;
 
     public BannerResourceHandler(CustomTaskPane taskPane)
     {

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Timers;
-using GalteRexOutlookAddIn;
 using Microsoft.Office.Interop.Outlook;
 using OutlookAccountLib;
 using Application = Microsoft.Office.Interop.Outlook.Application;
@@ -68,6 +67,11 @@ namespace OutlookAddIn1.Misc
         public void SetupDraftLogic()
         {
             GetFolderList();
+        }
+
+        public void Stop()
+        {
+            _timerDraftClean.Enabled = false;
         }
 
         /// <summary>
@@ -270,11 +274,11 @@ namespace OutlookAddIn1.Misc
         /// Pairs a folder with the account whose delivery store has the same StoreID. Returns null
         /// when no account matches.
         /// </summary>
-        private Account GetAccountForFolder(Folder folder)
+        private Microsoft.Office.Interop.Outlook.Account GetAccountForFolder(Folder folder)
         {
             Store folderStore = folder.Store;
-            Accounts accounts = _application.Session.Accounts;
-            foreach (Account account in accounts)
+            Microsoft.Office.Interop.Outlook.Accounts accounts = _application.Session.Accounts;
+            foreach (Microsoft.Office.Interop.Outlook.Account account in accounts)
             {
                 if (account.DeliveryStore.StoreID == folderStore.StoreID)
                     return account;

@@ -13,16 +13,12 @@ using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools;
 using Microsoft.Win32;
 
-using outlookPrimitiveDataTypes;
-using WebApi;
 using Control = System.Windows.Forms.Control;
 using Exception = System.Exception;
 using log4net;
 
 using OutlookAddIn1.Misc;
 using Recipients = Microsoft.Office.Interop.Outlook.Recipients;
-
-using OutlookAddIn1.Delegates;
 
 namespace OutlookAddIn1.Popout
 {
@@ -40,6 +36,7 @@ namespace OutlookAddIn1.Popout
     private FastLogger _fs;
     private System.Timers.Timer _timerTaskPaneCloseReset;
     private int _taskPaneHeight;
+    private CustomTaskPane _taskPane;
 
     public event EventHandler Close;
 
