@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using OutlookAddIn1.Misc;
 
@@ -25,10 +24,7 @@ namespace OutlookAddIn1
             _memberChecker = new MemberChecker();
             _memberChecker.SetCallback(NonMembersFor);
 
-            _taskPane = Globals.ThisAddIn.CustomTaskPanes.Add(new BannerPaneControl(true), " ", explorer);
-            _taskPane.DockPosition = MsoCTPDockPosition.msoCTPDockPositionTop;
-            _taskPane.Height = Global.PaneHeight;
-            _taskPane.Visible = true;
+            _taskPane = Globals.ThisAddIn.AddBannerPane(new BannerPaneControl(true), explorer);
             _bannerHandler = new BannerResourceHandler(_taskPane);
             _autoEnabled = Global.AutoEnabled;
 
@@ -74,7 +70,6 @@ namespace OutlookAddIn1
             _timer?.Stop();
             _timer?.Close();
             _timer = null;
-            _timerDraftSaveTimer?.Stop();
             _memberChecker.Halt();
             Globals.ThisAddIn.CustomTaskPanes.Remove(_taskPane);
             _taskPane = null;

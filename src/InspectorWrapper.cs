@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools;
 using OutlookAddIn1.Misc;
@@ -25,10 +24,7 @@ namespace OutlookAddIn1
         {
             _inspector = inspector;
             _item = (MailItem)inspector.CurrentItem;
-            _taskPane = Globals.ThisAddIn.CustomTaskPanes.Add(new BannerPaneControl(), " ", inspector);
-            _taskPane.DockPosition = MsoCTPDockPosition.msoCTPDockPositionTop;
-            _taskPane.Height = Global.PaneHeight;
-            _taskPane.Visible = true;
+            _taskPane = Globals.ThisAddIn.AddBannerPane(new BannerPaneControl(), inspector);
             _bannerHandler = new BannerResourceHandler(_taskPane);
             FollowSendingAccount();
 

@@ -207,6 +207,8 @@ namespace OutlookAddIn1
         private async Task<int> HandleQueue(List<string> emails)
         {
             var r = new List<string>();
+            // _members is keyed by the lower-case form, so recipients are compared in that form.
+            emails = emails.Select(e => e.ToLower()).ToList();
 
             // Clear the Current recps from the previous check operation
             while (!_currentOutlookRecipients.IsEmpty)

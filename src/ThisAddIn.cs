@@ -159,6 +159,18 @@ namespace OutlookAddIn1
             return InspectorWrappers.Values.FirstOrDefault(w => w.Item == item);
         }
 
+        /// <summary>
+        /// The banner pane over a window: docked on top, Global.PaneHeight high, shown.
+        /// </summary>
+        internal Microsoft.Office.Tools.CustomTaskPane AddBannerPane(BannerPaneControl banner, object window)
+        {
+            var pane = CustomTaskPanes.Add(banner, " ", window);
+            pane.DockPosition = Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionTop;
+            pane.Height = Global.PaneHeight;
+            pane.Visible = true;
+            return pane;
+        }
+
         protected override Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
             return new Ribbon(this);

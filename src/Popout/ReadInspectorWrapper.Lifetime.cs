@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using OutlookAddIn1.Misc;
 
@@ -16,10 +15,7 @@ namespace OutlookAddIn1.Popout
             _fs = new FastLogger();
             _window = inspector;
             _item = (MailItem)inspector.CurrentItem;
-            _taskPane = Globals.ThisAddIn.CustomTaskPanes.Add(new BannerPaneControl(), " ", inspector);
-            _taskPane.DockPosition = MsoCTPDockPosition.msoCTPDockPositionTop;
-            _taskPane.Height = Global.PaneHeight;
-            _taskPane.Visible = true;
+            _taskPane = Globals.ThisAddIn.AddBannerPane(new BannerPaneControl(), inspector);
             _bannerHandler = new BannerResourceHandler(_taskPane);
             _timerTaskPaneCloseReset = new System.Timers.Timer();
             _timerTaskPaneCloseReset.Elapsed += OnTimedEvent;

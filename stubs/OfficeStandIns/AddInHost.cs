@@ -35,6 +35,9 @@ namespace OutlookStandIn
 
         public AddInHost(Application application, Type addInType)
         {
+            // Outlook's UI thread runs a message loop; this host has none, so WinForms must not take
+            // over the calling thread's synchronization context.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             Application = application;
             AddIn = (OutlookAddInBase)Activator.CreateInstance(addInType);
             AddIn.Load(application);

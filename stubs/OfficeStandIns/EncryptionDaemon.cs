@@ -33,6 +33,10 @@ namespace OutlookStandIn
 
         public int Port { get; }
 
+        /// <summary>How many member checks (PUT /get/account/ACCOUNT) have come in.</summary>
+        public int MemberChecks => _memberChecks;
+        private int _memberChecks;
+
         /// <summary>
         /// Makes an address a member; addresses are compared lower-case.
         /// </summary>
@@ -132,6 +136,7 @@ namespace OutlookStandIn
             }
             else if (request.HttpMethod == "PUT" && path.StartsWith(AccountPrefix) && path.Length > AccountPrefix.Length)
             {
+                System.Threading.Interlocked.Increment(ref _memberChecks);
                 string account = Uri.UnescapeDataString(path.Substring(AccountPrefix.Length));
                 string body;
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))

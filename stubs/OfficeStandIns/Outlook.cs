@@ -293,6 +293,13 @@ namespace Microsoft.Office.Interop.Outlook
             set { _sendUsingAccount = value; RaisePropertyChange("SendUsingAccount"); }
         }
 
+        /// <summary>The To line: setting it replaces the recipients and raises one change of "To".</summary>
+        public string To
+        {
+            get { return string.Join("; ", Recipients.Snapshot().Select(r => r.Address)); }
+            set { Recipients.Replace(value.Split(';').Select(a => a.Trim()).Where(a => a.Length > 0)); }
+        }
+
         internal void RaisePropertyChange(string name) => _propertyChange?.Invoke(name);
 
         /// <summary>A reply to the sender, from the account whose store received this message.</summary>
@@ -445,6 +452,16 @@ namespace Microsoft.Office.Interop.Outlook
         public void Remove(int Index)
         {
             RemoveItem(this[Index]);
+            _owner.RaisePropertyChange("To");
+        }
+
+        internal void Replace(IEnumerable<string> addresses)
+        {
+            lock (_list)
+            {
+                _list.Clear();
+                _list.AddRange(addresses.Select(a => new Recipient(new AddressEntry(a, a))));
+            }
             _owner.RaisePropertyChange("To");
         }
 

@@ -178,9 +178,6 @@ namespace OutlookStandIn
         {
             if (_host != null)
                 throw new UsageException("already started");
-            // Outlook's UI thread runs a message loop; this program has none, so WinForms must not
-            // take over the thread's synchronization context.
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalteRex", "GalteRexNewOutlookAddin");
             string settings = Path.Combine(folder, "outlook-addin-settings.json");
             string port = File.Exists(settings) ? (string)JObject.Parse(File.ReadAllText(settings))["CommunicationPort"] ?? "4002" : "4002";
