@@ -127,8 +127,7 @@ namespace OutlookAddIn1
                     var txt_ctrl = ctrl[0] as TextBox;
                     if (txt_ctrl.InvokeRequired)
                     {
-                        // The marshalled path sets only the text; the colours are applied only on
-                        // the direct path.
+                        // Marshalled to the control's thread, which sets the text and colours.
                         System.Action safeWrite = delegate { WriteBannerTextSafe(banner, txt, foreColor, backColor); };
                         txt_ctrl.Invoke(safeWrite);
                     }
@@ -151,6 +150,8 @@ namespace OutlookAddIn1
                 var txt_ctrl = ctrl[0] as TextBox;
 
                 txt_ctrl.Text = text;
+                txt_ctrl.ForeColor = foreColor;
+                txt_ctrl.BackColor = backColor;
             }
 
         }
@@ -160,8 +161,10 @@ namespace OutlookAddIn1
             if (banner != null)
             {
                 System.IO.Stream _stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
-                // Setting a new image does not dispose the previous one.
+                // The previous image is disposed once the new one is set.
+                var oldImage = banner.BackgroundImage;
                 banner.BackgroundImage = new System.Drawing.Bitmap(_stream2);
+                oldImage?.Dispose();
                 banner.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             }
         }
@@ -178,7 +181,9 @@ namespace OutlookAddIn1
                 {
                     System.IO.Stream _stream = _assm.GetManifestResourceStream(resource);
 
+                    var oldImage = (ctrl[0] as PictureBox).Image;
                     (ctrl[0] as PictureBox).Image = new System.Drawing.Bitmap(_stream);
+                    oldImage?.Dispose();
                 }
             }
         }
@@ -223,9 +228,19 @@ namespace OutlookAddIn1
             if (mi != null)
             {
                 var _prop = mi.PropertyAccessor;
-                // Reads the internet message ID; ToString throws if the property comes back null.
-                inetMsgId = _prop.GetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x1035001F").ToString();
-                Marshal.ReleaseComObject(_prop);
+                try
+                {
+                    // Reads the internet message ID; an unsent item has none, and the empty string
+                    // is returned.
+                    inetMsgId = _prop.GetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x1035001F").ToString();
+                }
+                catch (COMException)
+                {
+                }
+                finally
+                {
+                    Marshal.ReleaseComObject(_prop);
+                }
             }
             return inetMsgId;
         }
@@ -241,17 +256,21 @@ namespace OutlookAddIn1
                 if (_explorer != null)
                 {
                     var obj = _explorer.Selection;
+                    string entryId = String.Empty;
                     if (obj != null)
                     {
-                        // Returns the first selected item's entry ID; on that path the selection
-                        // and explorer are not released.
+                        // Takes the first selected item's entry ID, then releases the item, the
+                        // selection and the explorer.
                         if (obj.Count > 0)
                         {
-                            return obj[1].EntryID;
+                            var item = obj[1];
+                            entryId = item.EntryID;
+                            Marshal.ReleaseComObject(item);
                         }
                         Marshal.ReleaseComObject(obj);
                     }
                     Marshal.ReleaseComObject(_explorer);
+                    return entryId;
 
                 }
             }

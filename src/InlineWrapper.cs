@@ -527,14 +527,14 @@ namespace OutlookAddIn1
                             Marshal.ReleaseComObject(recips);
                         }
                         return;
-                    } else {
-                        // Clear caches
-                        _memberChecker.ClearQueues();
-                        _recipientMgr.Clear();
-                        _lastNonMemberCount = 0;
-                        // Hide
-                        Global._customWindow.HideNonMemberWindow(true, _explorer, 0);
                     }
+                } else {
+                    // Clear caches
+                    _memberChecker.ClearQueues();
+                    _recipientMgr.Clear();
+                    _lastNonMemberCount = 0;
+                    // Hide
+                    Global._customWindow.HideNonMemberWindow(true, _explorer, 0);
                 }
             } else if (propertyName.ToLower() == "subject") {
                 // A keyword in the subject arms auto-enable. The timer then switches to encryption
@@ -575,10 +575,10 @@ namespace OutlookAddIn1
                             finally {
                                 Marshal.ReleaseComObject(recips);
                             }
-                        } else {
-                            // So we have a keyword and now no recips - so we need to kill any prior cached requests
-                            Global._customWindow.HideNonMemberWindow(true, _explorer, 0);
                         }
+                    } else {
+                        // So we have a keyword and now no recips - so we need to kill any prior cached requests
+                        Global._customWindow.HideNonMemberWindow(true, _explorer, 0);
                     }
                 } else {
                     _keywordHit = false;
@@ -676,9 +676,9 @@ namespace OutlookAddIn1
                     if (!string.IsNullOrEmpty(nonMemberNonBlock)) {
                         _fs.Log.Info("\n\nInline FormatCustomWindow  doing recheck\n");
                         _lastNonMemberString = nonMemberNonBlock;
-                        // The non-member string is comma separated here, so "a@x,b@y" gives a
-                        // count of 2. An empty entry from a trailing comma is counted too.
-                        List<String> arrayByTag = nonMemberNonBlock.Split(',').ToList();
+                        // The non-member string is separated by ';' (or ','), so "a@x; b@y" gives
+                        // a count of 2. An empty entry from a trailing separator is counted too.
+                        List<String> arrayByTag = nonMemberNonBlock.Split(';', ',').ToList();
                         Global._customWindow.ShowNonMemberWindow(true, active, _explorerWindowHandle);
                         Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, nonMemberNonBlock, arrayByTag.Count);
                     } else {
@@ -698,7 +698,7 @@ namespace OutlookAddIn1
                         // Hide our window/banner
                         Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                     } else {
-                        List<String> arrayByTag = s.Split(',').ToList();
+                        List<String> arrayByTag = s.Split(';', ',').ToList();
                         Global._customWindow.ShowNonMemberWindow(true, active, _explorerWindowHandle);
                         Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, s, arrayByTag.Count);
                     }
@@ -751,7 +751,7 @@ namespace OutlookAddIn1
                             // Hide our window/banner
                             Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                         } else {
-                            List<String> arrayByTag = nonMemberNonBlock.Split(',').ToList();
+                            List<String> arrayByTag = nonMemberNonBlock.Split(';', ',').ToList();
                             Global._customWindow.ShowNonMemberWindow(true, active, _explorerWindowHandle);
                             Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, nonMemberNonBlock, arrayByTag.Count);
                         }
@@ -797,15 +797,15 @@ namespace OutlookAddIn1
         }
 
         bool NomembersChanged(string nonMembers) {
-            // This list is split on ';', unlike the ',' used for display counts. Any entry not
-            // found exactly (case-sensitive List.Contains) among the current recipients counts as
-            // a change.
-            List<string> arrayByTag = nonMembers.Split(';').ToList();
+            // The list is split on ';' or ',' and each entry trimmed. Any entry not found among the
+            // current recipients, ignoring case, counts as a change.
+            List<string> arrayByTag = nonMembers.Split(';', ',').Select(s => s.Trim()).ToList();
             List<string> lst = new List<string>();
             Recipients recips = _item.Recipients;
             _recipDecode.GetRecipients(recips, ref lst);
+            Marshal.ReleaseComObject(recips);
             foreach (string s in arrayByTag) {
-                if (!lst.Contains(s))
+                if (!lst.Contains(s, StringComparer.OrdinalIgnoreCase))
                     return true;
             }
             return false;

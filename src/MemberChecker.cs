@@ -142,6 +142,8 @@ namespace OutlookAddIn1
             // daemon reply wrote after the Clear below.
             _clearMembers = true;
             _members.Clear();
+            // Recipients still queued from before are dropped too.
+            while (_recipsQueue.TryDequeue(out string _)) { }
         }
 
         /// <summary>
@@ -160,8 +162,13 @@ namespace OutlookAddIn1
             }
             _cb = cb;
             // Each non-null call starts another loop on the same token and shared state. _task
-            // keeps only the latest one.
-            _task = Task.Run(() => EmailProcessor(_cts.Token, cb));
+            // keeps only the latest one. After Halt a new token source is made.
+            if (_cts == null)
+            {
+                _cts = new CancellationTokenSource();
+            }
+            var token = _cts.Token;
+            _task = Task.Run(() => EmailProcessor(token, cb));
             return await Task.FromResult(true).ConfigureAwait(false);
         }
 
@@ -302,9 +309,17 @@ namespace OutlookAddIn1
             //
             // Get the email account for this instance.
             //
-            string emailAccount = await GetLocalAccount();
-            // Without a local account, requests go out under a fixed placeholder address instead
-            // of stopping the loop.
+            string emailAccount = null;
+            try
+            {
+                emailAccount = await GetLocalAccount();
+            }
+            catch (Exception err)
+            {
+                _log.ErrorFormat($"MemberChecker.GetLocalAccount failed. Error message = {err.Message}");
+            }
+            // Without a local account, or with the daemon unreachable, requests go out under a
+            // fixed placeholder address instead of stopping the loop.
             if (string.IsNullOrEmpty(emailAccount))
             {
                 emailAccount = "test@nolocalaccount.com";
@@ -396,77 +411,87 @@ namespace OutlookAddIn1
                             // The path carries this client's own account; the recipients travel in
                             // the body.
                             string uri = "http://127.0.0.1:" + Global.DaemonPort + "/get/account/" + emailAccount;
-                            // GetResult blocks this pool thread until the reply arrives. It
-                            // rethrows the request's own exception rather than an
-                            // AggregateException.
-                            var check = rq.PUT(uri, emailJson, "application/json").GetAwaiter().GetResult();
-
-                            if (check.StatusCode == 200)
+                            try
                             {
-                                _log.InfoFormat("\nRaw http rsp = {0}", check.Response);
-                                var result2 = JObject.Parse(check.Response);
-                                // Walks the whole batch, including addresses that were not sent.
-                                // Those are cached already and absent from the reply, so the
-                                // branch below leaves them unchanged.
-                                foreach (string email in emails)
+                                // GetResult blocks this pool thread until the reply arrives. It
+                                // rethrows the request's own exception rather than an
+                                // AggregateException.
+                                var check = rq.PUT(uri, emailJson, "application/json").GetAwaiter().GetResult();
+
+                                if (check.StatusCode == 200)
                                 {
-                                    var keyEmail = email.ToLower();
+                                    _log.InfoFormat("\nRaw http rsp = {0}", check.Response);
+                                    var result2 = JObject.Parse(check.Response);
+                                    // Walks the whole batch, including addresses that were not sent.
+                                    // Those are cached already and absent from the reply, so the
+                                    // branch below leaves them unchanged.
+                                    foreach (string email in emails)
+                                    {
+                                        var keyEmail = email.ToLower();
 
-                                    if (keyEmail == "test_U+201@mail.example")
-                                    {
-                                        _log.InfoFormat("\nRaw http rsp");
-                                    }
-                                    // A missing key yields null, and any non-object value counts
-                                    // as absent.
-                                    if (result2[keyEmail] is JObject r)
-                                    {
-                                        // Found membership entry
-                                        var jResult = r.ToObject<SuccessResponseAcct>();
-                                        UserState existingState;
-                                        // Adds a new entry or upgrades an existing Check or
-                                        // NonMember entry to Member.
-                                        if (!_members.TryGetValue(keyEmail, out existingState))
+                                        if (keyEmail == "test_U+201@mail.example")
                                         {
-                                            _members.TryAdd(keyEmail, UserState.Member);
+                                            _log.InfoFormat("\nRaw http rsp");
                                         }
-                                        else if (existingState != UserState.Member)
+                                        // A missing key yields null, and any non-object value counts
+                                        // as absent.
+                                        if (result2[keyEmail] is JObject r)
                                         {
-                                            _members[keyEmail] = UserState.Member;
+                                            // Found membership entry
+                                            var jResult = r.ToObject<SuccessResponseAcct>();
+                                            UserState existingState;
+                                            // Adds a new entry or upgrades an existing Check or
+                                            // NonMember entry to Member.
+                                            if (!_members.TryGetValue(keyEmail, out existingState))
+                                            {
+                                                _members.TryAdd(keyEmail, UserState.Member);
+                                            }
+                                            else if (existingState != UserState.Member)
+                                            {
+                                                _members[keyEmail] = UserState.Member;
+                                            }
+                                        }
+                                        else
+                                        {
+                                            // If we do not find it then add to non pile. If
+                                            // it is already marked as member don't change it.
+                                            UserState state;
+                                            // Only an address with no entry becomes NonMember. An
+                                            // existing Check entry stays Check and is sent again the
+                                            // next time it is batched.
+                                            if (!_members.TryGetValue(keyEmail, out state))
+                                            {
+                                                _members.TryAdd(keyEmail, UserState.NonMember);
+                                            }
                                         }
                                     }
-                                    else
-                                    {
-                                        // If we do not find it then add to non pile. If
-                                        // it is already marked as member don't change it.
-                                        UserState state;
-                                        // Only an address with no entry becomes NonMember. An
-                                        // existing Check entry stays Check and is sent again the
-                                        // next time it is batched.
-                                        if (!_members.TryGetValue(keyEmail, out state))
-                                        {
-                                            _members.TryAdd(keyEmail, UserState.NonMember);
-                                        }
-                                    }
+
                                 }
+                                else if (check.StatusCode == 401)
+                                {          
+                                    // On 401 no membership state changes. The addresses stay unknown
+                                    // and are retried only when queued again.
+                                    var result2 = JObject.Parse(check.Response);
+                                    if (result2 is JObject r)
+                                    {
+                                        // Found error response
+                                        var jResult = r.ToObject<ErrorResponse>();
+                                    }
 
-                            }
-                            else if (check.StatusCode == 401)
-                            {          
-                                // On 401 no membership state changes. The addresses stay unknown
-                                // and are retried only when queued again.
-                                var result2 = JObject.Parse(check.Response);
-                                if (result2 is JObject r)
+                                    _log.Info("\nHttpStatusCode.NotFound");
+                                }
+                                else
                                 {
-                                    // Found error response
-                                    var jResult = r.ToObject<ErrorResponse>();
+                                    // Any other status also leaves state untouched.
+                                    _log.Info("\nUnknown resp");
                                 }
-
-                                _log.Info("\nHttpStatusCode.NotFound");
                             }
-                            else
+                            catch (Exception err)
                             {
-                                // Any other status also leaves state untouched.
-                                _log.Info("\nUnknown resp");
+                                // An unreachable daemon or a reply that is not JSON changes no
+                                // state; the addresses are sent again when next queued, and the
+                                // loop goes on.
+                                _log.ErrorFormat($"MemberChecker.EmailProcessor request failed. Error message = {err.Message}");
                             }
 
                             // UpdateNonMembers only writes the current state to the log; it does

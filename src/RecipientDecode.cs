@@ -76,6 +76,8 @@ namespace OutlookAddIn1
                             
                             // A recipient whose DisplayType cannot be read is skipped and
                             // contributes no address.
+                            Marshal.ReleaseComObject(ae);
+                            Marshal.ReleaseComObject(re);
                             continue;
                         }
                         // Any other display type adds addresses only when it is an Outlook or
@@ -132,6 +134,7 @@ namespace OutlookAddIn1
 
                         Marshal.ReleaseComObject(ae);
                     }
+                    Marshal.ReleaseComObject(re);
                 }
             }
         }

@@ -345,6 +345,7 @@ namespace OutlookAddIn1
       // reaches action.Invoke.
       cts.Cancel();
       cts = new System.Threading.CancellationTokenSource();
+      var token = cts.Token;
 
       DateTime now = DateTime.UtcNow;
 
@@ -360,7 +361,7 @@ namespace OutlookAddIn1
       System.Threading.Tasks.Task.Run(async () =>
       {
         // The action runs on a thread-pool thread, not on the Office UI thread.
-        await System.Threading.Tasks.Task.Delay(interval, cts.Token);
+        await System.Threading.Tasks.Task.Delay(interval, token);
         action.Invoke(param);
       });
 

@@ -144,7 +144,9 @@ namespace OutlookAddIn1.Misc
           }
           else
           {
+            var oldImage = box.Image;
             box.Image = new Bitmap(stream);
+            oldImage?.Dispose();
           }
         }
       }
@@ -165,7 +167,9 @@ namespace OutlookAddIn1.Misc
         if (ctrls != null)
         {
           PictureBox box = ctrls[0] as PictureBox;
+          var oldImage = box.Image;
           box.Image = new Bitmap(stream);
+          oldImage?.Dispose();
         }
       }
     }

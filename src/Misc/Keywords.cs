@@ -32,9 +32,9 @@ namespace OutlookAddIn1.Misc
                 _keywordJson = JsonSerializer.Deserialize<KeywordJson>(backingStore);
                 if (_keywordJson != null)
                 {
-                    // Keywords are upper-cased but the subject is not, so only upper-case words in
-                    // a subject can match. A JSON file without a keywords array gives null here,
-                    // ConvertAll throws, and the catch marks a failure.
+                    // Keywords are upper-cased, and so is the subject they are matched against. A
+                    // JSON file without a keywords array gives null here, ConvertAll throws, and
+                    // the catch marks a failure.
                     _keywordJson.keywords = Array.ConvertAll(_keywordJson.keywords, d => d.ToUpper());
                 }
             }
@@ -55,8 +55,7 @@ namespace OutlookAddIn1.Misc
         }
 
         /// <summary>
-        /// Returns false when the settings could not be loaded. A null subject reaches
-        /// Regex.IsMatch and throws.
+        /// Returns false when the settings could not be loaded. A null subject throws.
         /// </summary>
         public bool KeywordHit(string subject)
         {
@@ -80,7 +79,7 @@ namespace OutlookAddIn1.Misc
                 // matches, so "PAY" does not match "PAYMENT". A keyword that starts or ends with a
                 // non-word character needs a word character next to it to match.
                 var regex = new Regex(@"\b" + Regex.Escape(pattern) + @"\b");
-                if (regex.IsMatch(stringtocheck))
+                if (regex.IsMatch(stringtocheck.ToUpper()))
                 {
                     return true;
                 }

@@ -87,6 +87,7 @@ namespace OutlookAddIn1.Tests
             Assert.Matches("^<[^<>@]+@[^<>@]+>$", id);
             Assert.Equal(id, Global.FindInternetMessageId(item));
             Assert.Equal("", Global.FindInternetMessageId(null));
+            Assert.Equal("", Global.FindInternetMessageId((Outlook.MailItem)new Outlook.Application().CreateItem(Outlook.OlItemType.olMailItem)));
         }
 
         /// <summary>

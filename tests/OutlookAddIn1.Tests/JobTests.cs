@@ -94,10 +94,16 @@ namespace OutlookAddIn1.Tests
             var window = new WinInterface();
             using (var h = new Harness(members: Member))
             {
-                h.Reply(h.Secure, Member).Recipients.Add(Stranger);
+                var reply = h.Reply(h.Secure, Member);
+                reply.Recipients.Add(Stranger);
                 Harness.Eventually(() => window.IsNonMemberWindowShown(h.Explorer) && window.GetMemberText(h.Explorer) == Stranger,
                     "the warning lists the non-member");
                 Assert.Equal(1, window.GetNonMemberCount(true, h.Explorer, 0));
+
+                reply.To = "";
+                Harness.Eventually(() => !window.IsNonMemberWindowShown(h.Explorer), "no recipients, no warning");
+                Thread.Sleep(1000);
+                Assert.False(window.IsNonMemberWindowShown(h.Explorer));
             }
             using (var h = new Harness(login: false, members: Member))
             {

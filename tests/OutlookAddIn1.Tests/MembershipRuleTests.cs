@@ -64,6 +64,36 @@ namespace OutlookAddIn1.Tests
             Assert.Equal(0, checker.MemberCount);
         });
 
+        [Fact]
+        public async Task CheckerGoesOnAfterTheDaemonWasUnreachable()
+        {
+            var checker = new MemberChecker();
+            int port;
+            using (var daemon = Harness.StartDaemon(Me, Member))
+            {
+                port = daemon.Port;
+                await checker.SetCallback((nonMembers, encrypted) => 0);
+                Thread.Sleep(500);
+            }
+            try
+            {
+                await checker.ProcessEmails(new List<string> { Member });
+                Thread.Sleep(500);
+                using (var daemon = new OutlookStandIn.EncryptionDaemon(port))
+                {
+                    daemon.Login(Me);
+                    daemon.AddMember(Member);
+                    daemon.Start();
+                    await checker.ProcessEmails(new List<string> { Member });
+                    Harness.Eventually(() => checker.NumberOfGalterexMembers == 1, "the member found once the daemon is back");
+                }
+            }
+            finally
+            {
+                checker.Halt();
+            }
+        }
+
         /// <summary>A running checker against the daemon stand-in with login (or nobody) logged in.</summary>
         private static async Task WithChecker(string login, Func<MemberChecker, Task> body)
         {

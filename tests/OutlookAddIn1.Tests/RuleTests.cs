@@ -76,7 +76,7 @@ namespace OutlookAddIn1.Tests
         }
 
         [Fact]
-        public void KeywordsMatchWholeUpperCaseWords()
+        public void KeywordsMatchWholeWordsInAnyCase()
         {
             Installed.Keywords("{ }");
             Assert.False(new Keywords().KeywordHit("PAY now"));
@@ -85,7 +85,7 @@ namespace OutlookAddIn1.Tests
             var keywords = new Keywords();
             Assert.True(keywords.KeywordHit("PAY now"));
             Assert.False(keywords.KeywordHit("PAYMENT due"));
-            Assert.False(keywords.KeywordHit("secret plans"));
+            Assert.True(keywords.KeywordHit("Re: secret plans"));
             Assert.True(keywords.KeywordHit("the SECRET."));
         }
     }
