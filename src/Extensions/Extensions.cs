@@ -26,9 +26,9 @@ namespace OutlookAddIn1.Extensions
                 {
                     string fileName = Path.GetFileName(fileAppender.File);
             
-                    // The file name is dropped, so the appender writes to newPath plus the
-                    // optional directory and a separator.
-                    fileAppender.File = newPath + (!string.IsNullOrEmpty(directory) ? directory + Path.DirectorySeparatorChar : "");
+                    // The appender keeps its file name, now under newPath plus the optional
+                    // directory.
+                    fileAppender.File = newPath + (!string.IsNullOrEmpty(directory) ? directory + Path.DirectorySeparatorChar : "") + fileName;
             
                     fileAppender.ActivateOptions();
                     break; // only alter the first file appender

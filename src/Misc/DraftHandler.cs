@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Timers;
 using Microsoft.Office.Interop.Outlook;
@@ -80,11 +81,14 @@ namespace OutlookAddIn1.Misc
         /// </summary>
         private bool CleanSentDraftItems(string uniqueId)
         {
-            foreach (var folder in _draftFolderList)
+            MAPIFolder[] folders;
+            // Copied under the lock, as GetFolderList may still be adding folders.
+            lock (_draftFolderList) folders = _draftFolderList.ToArray();
+            foreach (var folder in folders)
             {
-                // The foreach cast throws on any non-MailItem entry, and the catch below does not
-                // cover that.
-                foreach (MailItem mailItem in folder.Items)
+                Items items = folder.Items;
+                // Items that are not mail, such as meeting drafts, are skipped.
+                foreach (MailItem mailItem in items.OfType<MailItem>())
                 {
                     try
                     {
@@ -95,13 +99,19 @@ namespace OutlookAddIn1.Misc
                         if (string.IsNullOrEmpty(retrievedId)) continue;
                         if (uniqueId != retrievedId) continue;
                         HandleSafeDelete(folder, mailItem, uniqueId);
+                        Marshal.ReleaseComObject(items);
                         return true;
                     }
                     catch (System.Exception e)
                     {
                         Console.WriteLine(e);
                     }
+                    finally
+                    {
+                        Marshal.ReleaseComObject(mailItem);
+                    }
                 }
+                Marshal.ReleaseComObject(items);
             }
 
             return false;
@@ -136,7 +146,7 @@ namespace OutlookAddIn1.Misc
 
                 //Use unique subject to find the moved mailItem and then delete it, so it
                 //will be really gone (actually, it will be permanently deleted)
-                foundMailItem = deletedItemsFolder.Items.Find("[Subject] = DeleteMe");
+                foundMailItem = deletedItemsFolder.Items.Find("[Subject] = 'DeleteMe'");
                 // Find matches the first item with this subject. An older item left with the same
                 // subject could be deleted instead of this one. If nothing matches, Find returns
                 // null, this line throws, and the exception is only logged.
@@ -215,7 +225,7 @@ namespace OutlookAddIn1.Misc
                                         // Kept folders are not released here because they stay in
                                         // the lists for later scans. Only unmatched folders are
                                         // released.
-                                        _draftFolderList.Add(olFolder);
+                                        lock (_draftFolderList) _draftFolderList.Add(olFolder);
                                         // account is non-null here because IsAccountEncrypted
                                         // returns false for null.
                                         _fs.Log.Info($"Adding draft folder for account {account.DisplayName} with email address of {account.SmtpAddress}");
@@ -225,10 +235,10 @@ namespace OutlookAddIn1.Misc
                                 case "deleted messages":
                                 {
                                     var account = GetAccountForFolder(olFolder as Folder);
-                                    // account can be null here when no account's delivery store
-                                    // matches, and the log line below then throws.
+                                    // account is null here when no account's delivery store
+                                    // matches, and the log line then names no account.
                                     _deletedItemsFolderList.Add(olFolder);
-                                    _fs.Log.Info($"Adding deleted items folder for account {account.DisplayName} with email address of {account.SmtpAddress}");
+                                    _fs.Log.Info($"Adding deleted items folder for account {account?.DisplayName} with email address of {account?.SmtpAddress}");
                                     break;
                                 }
                                 default:

@@ -22,7 +22,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlDefaultFolders { olFolderDeletedItems = 3, olFolderSentMail = 5, olFolderInbox = 6, olFolderDrafts = 16 }
 
-    public enum OlItemType { olMailItem = 0 }
+    public enum OlItemType { olMailItem = 0, olAppointmentItem = 1 }
 
     public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
 
@@ -89,7 +89,8 @@ namespace Microsoft.Office.Interop.Outlook
         public Explorer ActiveExplorer() => _explorer;
         public Inspector ActiveInspector() => _activeInspector;
 
-        public object CreateItem(OlItemType ItemType) => new MailItem(this);
+        public object CreateItem(OlItemType ItemType) =>
+            ItemType == OlItemType.olMailItem ? new MailItem(this) : (object)new AppointmentItem();
 
         internal void Activate(Inspector inspector) => _activeInspector = inspector;
 
@@ -124,6 +125,9 @@ namespace Microsoft.Office.Interop.Outlook
             Accounts.AddItem(account);
             return account;
         }
+
+        /// <summary>Opens a data file as a store of its own, with no account delivering to it.</summary>
+        public void AddStore(object Store) => Stores.AddItem(new Store(System.IO.Path.GetFileNameWithoutExtension((string)Store)));
 
         /// <summary>Stand-in builder: a message from sender received in the account's Inbox.</summary>
         public MailItem Deliver(Account account, string sender, string subject)
@@ -209,29 +213,44 @@ namespace Microsoft.Office.Interop.Outlook
         {
             Name = name;
             Store = store;
+            Folders = new Folders(store);
         }
 
         public string Name { get; }
         public string EntryID { get; } = Guid.NewGuid().ToString("N").ToUpperInvariant();
         public Store Store { get; }
-        public Folders Folders { get; } = new Folders();
+        public Folders Folders { get; }
         public Items Items { get; } = new Items();
     }
 
     public class Folders : OutlookCollection<MAPIFolder>
     {
+        private readonly Store _store;
+        internal Folders(Store store) { _store = store; }
+
         public MAPIFolder this[string name] => Snapshot().First(f => f.Name == name);
+
+        public MAPIFolder Add(string Name)
+        {
+            var folder = new Folder(Name, _store);
+            AddItem(folder);
+            return folder;
+        }
     }
 
     public class Items : OutlookCollection<object>
     {
-        /// <summary>Only the filter form "[Subject] = value" (value optionally quoted), matched ignoring case.</summary>
+        /// <summary>
+        /// Only the filter form "[Subject] = 'value'", matched ignoring case. As in Outlook, a string
+        /// value must be quoted (single or double quotes).
+        /// </summary>
         public dynamic Find(string Filter)
         {
             var parts = Filter.Split(new[] { '=' }, 2);
-            if (parts.Length != 2 || parts[0].Trim() != "[Subject]")
+            string value = parts.Length == 2 ? parts[1].Trim() : "";
+            if (parts[0].Trim() != "[Subject]" || value.Length < 2 || "'\"".IndexOf(value[0]) < 0 || value[value.Length - 1] != value[0])
                 throw new COMException("Cannot parse condition: " + Filter);
-            string subject = parts[1].Trim().Trim('"', '\'');
+            string subject = value.Substring(1, value.Length - 2);
             return Snapshot().OfType<MailItem>().FirstOrDefault(m => string.Equals(m.Subject, subject, StringComparison.OrdinalIgnoreCase));
         }
     }
@@ -397,6 +416,16 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     public class ReportItem { }
+
+    /// <summary>A non-mail item; Move puts it in any folder.</summary>
+    public class AppointmentItem
+    {
+        public object Move(MAPIFolder DestFldr)
+        {
+            DestFldr.Items.AddItem(this);
+            return this;
+        }
+    }
 
     public class Attachment
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -24,13 +25,17 @@ namespace OutlookAddIn1.Tests
             string recent = Path.Combine(Path.GetTempPath(), "recent-" + Guid.NewGuid().ToString("N"));
             var gone = new[] { Path.Combine(cache, "Report (2).docx"), Path.Combine(recent, "Report.docx.lnk") };
             var kept = new[] { Path.Combine(cache, "Other.docx"), Path.Combine(cache, "desktop (2).ini"), Path.Combine(recent, "Other.docx.lnk") };
+            // A cached copy that can't be deleted, as an open file can't be on Windows.
+            string locked = Path.Combine(cache, "Report (1).docx");
+            void Chattr(string flag) { using (var p = Process.Start("chattr", $"{flag} \"{locked}\"")) p.WaitForExit(); }
             try
             {
-                foreach (var file in gone.Concat(kept).Concat(new[] { Path.Combine(folder, "Report.docx"), Path.Combine(folder, "desktop.ini") }))
+                foreach (var file in gone.Concat(kept).Concat(new[] { locked, Path.Combine(folder, "Report.docx"), Path.Combine(folder, "desktop.ini") }))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(file));
                     File.WriteAllText(file, "x");
                 }
+                Chattr("+i");
                 using (new RegValues(Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Security", ("OutlookSecureTempFolder", cache)))
                 using (new RegValues(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", ("Recent", recent)))
                 using (new Harness())
@@ -42,6 +47,7 @@ namespace OutlookAddIn1.Tests
             }
             finally
             {
+                Chattr("-i");
                 foreach (var dir in new[] { folder, cache, recent })
                     if (Directory.Exists(dir))
                         Directory.Delete(dir, true);

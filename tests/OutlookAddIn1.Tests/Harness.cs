@@ -13,19 +13,20 @@ namespace OutlookAddIn1.Tests
 
     /// <summary>
     /// Starts the add-in as the Outlook stand-in does: the daemon stand-in on a free port named in
-    /// the settings file, a session with a plain and an encrypted account of one user, then
-    /// AddInHost.
+    /// the settings file, a session (which session may add to first) with a plain and an encrypted
+    /// account of one user, then AddInHost.
     /// </summary>
     internal sealed class Harness : IDisposable
     {
         public const string PlainAddress = "me@example.com";
         public const string SecureAddress = "me+secure@example.com";
 
-        public Harness(bool autoEncrypt = false, bool login = true, params string[] members)
+        public Harness(bool autoEncrypt = false, bool login = true, Action<NameSpace> session = null, params string[] members)
         {
             Daemon = StartDaemon(login ? SecureAddress : null, members);
             Installed.Settings($"{{ \"AutoEncrypt\": {(autoEncrypt ? "true" : "false")}, \"CommunicationPort\": \"{Daemon.Port}\" }}");
             App = new Application();
+            session?.Invoke(App.Session);
             Plain = App.Session.AddAccount(PlainAddress, 993);
             Secure = App.Session.AddAccount(SecureAddress, 4000);
             Host = new AddInHost(App, typeof(ThisAddIn));

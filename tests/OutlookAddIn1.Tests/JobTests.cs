@@ -137,19 +137,25 @@ namespace OutlookAddIn1.Tests
         [Fact]
         public void SentDraftIsDeletedFromDraftsAndDeletedItems()
         {
-            using (var h = new Harness(members: Member))
+            // An archive store that no account delivers to, and a draft that is not mail, come first.
+            using (var h = new Harness(members: Member, session: s =>
+            {
+                s.AddStore("archive.pst");
+                s.Stores[1].GetRootFolder().Folders.Add("Deleted Messages");
+            }))
             {
                 var drafts = h.Secure.DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderDrafts);
                 var deleted = h.Secure.DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
+                ((AppointmentItem)h.App.CreateItem(OlItemType.olAppointmentItem)).Move(drafts);
                 var reply = h.Reply(h.Secure, Member);
                 reply.Save();
                 string id = Global._mapi.GetHeader(reply);
                 Assert.NotEqual("", id);
-                Assert.Equal(id, Global._mapi.GetHeader((MailItem)drafts.Items[1]));
+                Assert.Equal(id, Global._mapi.GetHeader((MailItem)drafts.Items[2]));
 
                 reply.Send();
                 Assert.Equal("", Global._mapi.GetHeader(reply));
-                Harness.Eventually(() => drafts.Items.Count == 0 && deleted.Items.Count == 0, "the draft is gone");
+                Harness.Eventually(() => drafts.Items.Count == 1 && deleted.Items.Count == 0, "the draft is gone");
             }
         }
 
