@@ -41,24 +41,24 @@ namespace OutlookAddIn1
                     {
                         var acct = new Account();
 
-                        var temp = ns.Accounts[i];
+                        var outlookAccount = ns.Accounts[i];
 
                         // Only the store fields are guarded; a null account still throws at
                         // SmtpAddress and ends the loop through the catch.
-                        if (temp != null)
+                        if (outlookAccount != null)
                         {
-                            acct.FolderDeliveryEntryID = temp.DeliveryStore.StoreID;
-                            acct.UserDisplayName = temp.DeliveryStore.DisplayName;
+                            acct.FolderDeliveryEntryID = outlookAccount.DeliveryStore.StoreID;
+                            acct.UserDisplayName = outlookAccount.DeliveryStore.DisplayName;
                         }
 
-                        acct.SmtpEmailAddress = temp.SmtpAddress;
+                        acct.SmtpEmailAddress = outlookAccount.SmtpAddress;
 
-                        acct.AccountId = _info.GetAccountId(temp);
-                        acct.EmailAddress = _info.GetAccountAddress(temp);
-                        acct.AccountName = _info.GetAccountName(temp);
+                        acct.AccountId = _info.GetAccountId(outlookAccount);
+                        acct.EmailAddress = _info.GetAccountAddress(outlookAccount);
+                        acct.AccountName = _info.GetAccountName(outlookAccount);
                         // Overwrites the store display name set above.
-                        acct.UserDisplayName = _info.GetAccountDisplayName(temp);
-                        acct.Port = _info.GetPort(temp);
+                        acct.UserDisplayName = _info.GetAccountDisplayName(outlookAccount);
+                        acct.Port = _info.GetPort(outlookAccount);
                         // Any number of accounts may match, and all of them are still added to the
                         // list.
                         if (acct.Port == Global._configuredPort)
@@ -86,11 +86,11 @@ namespace OutlookAddIn1
         {
             acct = null;
 
-            foreach (var temp in accounts)
+            foreach (var account in accounts)
             {
-                if (temp.FolderDeliveryEntryID == storeEntryId)
+                if (account.FolderDeliveryEntryID == storeEntryId)
                 {
-                    acct = temp;
+                    acct = account;
                     return true;
                 }
             }
@@ -101,13 +101,13 @@ namespace OutlookAddIn1
         {
             acct = null;
 
-            foreach (var temp in accounts)
+            foreach (var account in accounts)
             {
                 // Throws if an account's AccountName is null; matching ignores case using the
                 // current culture.
-                if (temp.AccountName.Equals(displayName, StringComparison.CurrentCultureIgnoreCase))
+                if (account.AccountName.Equals(displayName, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    acct = temp;
+                    acct = account;
                     return true;
                 }
             }
@@ -117,11 +117,11 @@ namespace OutlookAddIn1
         public bool GetEmailFromAccountId(long accountId, out string emailAddress)
         {
             emailAddress = "";
-            foreach (var temp in accounts)
+            foreach (var account in accounts)
             {
-                if (temp.AccountId == accountId)
+                if (account.AccountId == accountId)
                 {
-                    emailAddress = temp.SmtpEmailAddress;
+                    emailAddress = account.SmtpEmailAddress;
                     return true;
                 }
             }
@@ -133,11 +133,11 @@ namespace OutlookAddIn1
         public void GetAccountFromAccountId(long accountId, out Account acct)
         {
             acct = null;
-            foreach (var temp in accounts)
+            foreach (var account in accounts)
             {
-                if (temp.AccountId == accountId)
+                if (account.AccountId == accountId)
                 {
-                    acct = temp;
+                    acct = account;
                     break;
                 }
             }
@@ -150,11 +150,11 @@ namespace OutlookAddIn1
         public bool GetAccountWithPortId(long port, out Account acct)
         {
             acct = null;
-            foreach (var temp in accounts)
+            foreach (var account in accounts)
             {
-                if (temp.Port == port)
+                if (account.Port == port)
                 {
-                    acct = temp;
+                    acct = account;
                     return true;
                 }
             }

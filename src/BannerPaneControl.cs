@@ -7,7 +7,7 @@ namespace OutlookAddIn1
 {
     public partial class BannerPaneControl : UserControl
     {
-        private System.Timers.Timer aTimer;
+        private System.Timers.Timer _loadingTimer;
         public BannerPaneControl(bool isExplorer = false)
         {
             _isExplorer = isExplorer;
@@ -15,8 +15,8 @@ namespace OutlookAddIn1
 
             // Loading clears 10 s after Load in the mailbox window, 3 s otherwise; Elapsed is
             // raised on a thread-pool thread, not the UI thread.
-            aTimer = new System.Timers.Timer(_isExplorer ? 10000 : 3000);
-            aTimer.Elapsed += OnTimedEvent;
+            _loadingTimer = new System.Timers.Timer(_isExplorer ? 10000 : 3000);
+            _loadingTimer.Elapsed += OnTimedEvent;
         }
 
         public bool IsCtrlLoading
@@ -41,14 +41,14 @@ namespace OutlookAddIn1
             _IsCtrlLoading = false;
             // Stopping here makes each Load a single countdown; AutoReset would otherwise repeat
             // Elapsed.
-            aTimer.Stop();
+            _loadingTimer.Stop();
         }
 
         private void BannerPaneControl_Load(object sender, EventArgs e)
         {
             _IsCtrlLoading = true;
-            aTimer.Enabled = true;
-            aTimer.Start();
+            _loadingTimer.Enabled = true;
+            _loadingTimer.Start();
         }
 
         private void BannerPaneControl_Resize(object sender, EventArgs e)

@@ -69,15 +69,15 @@ namespace OutlookAddIn1
         private static readonly String _EncryptedText = "ENCRYPTED MESSAGE";
         private static readonly Color _EncryptedBackgroundColor = Color.FromArgb(7, 15, 56);
 
-        public static string EncryptionOnButtonText { get { return _EcryptionIsOnButtonText; } }
+        public static string EncryptionOnButtonText { get { return _EncryptionIsOnButtonText; } }
 
-        private static readonly String _EcryptionIsOnButtonText = "Turn Off Encryption";
+        private static readonly String _EncryptionIsOnButtonText = "Turn Off Encryption";
 
         private static readonly String _UnencryptedText = "MESSAGE NOT ENCRYPTED";
         private static readonly Color _UnencryptedBackgroundColor = Color.FromArgb(166, 163, 163);
 
-        public static string EncryptionOffButtonText { get { return _EcryptionIsOffButtonText; } }
-        private static readonly String _EcryptionIsOffButtonText = "Turn On Encryption";
+        public static string EncryptionOffButtonText { get { return _EncryptionIsOffButtonText; } }
+        private static readonly String _EncryptionIsOffButtonText = "Turn On Encryption";
 
         private static readonly int _PaneHeight = 82;
 
@@ -160,10 +160,10 @@ namespace OutlookAddIn1
         {
             if (banner != null)
             {
-                System.IO.Stream _stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
+                System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
                 // The previous image is disposed once the new one is set.
                 var oldImage = banner.BackgroundImage;
-                banner.BackgroundImage = new System.Drawing.Bitmap(_stream2);
+                banner.BackgroundImage = new System.Drawing.Bitmap(stream);
                 oldImage?.Dispose();
                 banner.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             }

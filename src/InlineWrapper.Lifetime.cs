@@ -47,7 +47,7 @@ namespace OutlookAddIn1
             ((ItemEvents_10_Event)_item).PropertyChange += PropertyChangeHandler;
             ((ExplorerEvents_10_Event)_explorer).InlineResponse += HandleInlineResponse;
             ((ExplorerEvents_10_Event)_explorer).InlineResponseClose += HandleInlineResponseClose;
-            ((ExplorerEvents_10_Event)_explorer).Activate += InpsectorActivateHandler;
+            ((ExplorerEvents_10_Event)_explorer).Activate += InspectorActivateHandler;
         }
 
         protected virtual void Dispose(bool disposing)
@@ -65,7 +65,7 @@ namespace OutlookAddIn1
             ((ItemEvents_10_Event)_item).PropertyChange -= PropertyChangeHandler;
             ((ExplorerEvents_10_Event)_explorer).InlineResponse -= HandleInlineResponse;
             ((ExplorerEvents_10_Event)_explorer).InlineResponseClose -= HandleInlineResponseClose;
-            ((ExplorerEvents_10_Event)_explorer).Activate -= InpsectorActivateHandler;
+            ((ExplorerEvents_10_Event)_explorer).Activate -= InspectorActivateHandler;
 
             _timer?.Stop();
             _timer?.Close();

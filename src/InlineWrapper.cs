@@ -217,7 +217,7 @@ namespace OutlookAddIn1
                      SetBanner();
         }
 
-        private void InpsectorActivateHandler() {
+        private void InspectorActivateHandler() {
             // Send any pending recipients.
             if (_item.Recipients.Count > 0) {
                 HandleRecipients(_item);

@@ -421,7 +421,7 @@ namespace OutlookAddIn1
                                 if (check.StatusCode == 200)
                                 {
                                     _log.InfoFormat("\nRaw http rsp = {0}", check.Response);
-                                    var result2 = JObject.Parse(check.Response);
+                                    var reply = JObject.Parse(check.Response);
                                     // Walks the whole batch, including addresses that were not sent.
                                     // Those are cached already and absent from the reply, so the
                                     // branch below leaves them unchanged.
@@ -435,7 +435,7 @@ namespace OutlookAddIn1
                                         }
                                         // A missing key yields null, and any non-object value counts
                                         // as absent.
-                                        if (result2[keyEmail] is JObject r)
+                                        if (reply[keyEmail] is JObject r)
                                         {
                                             // Found membership entry
                                             var jResult = r.ToObject<SuccessResponseAcct>();
@@ -471,8 +471,8 @@ namespace OutlookAddIn1
                                 {          
                                     // On 401 no membership state changes. The addresses stay unknown
                                     // and are retried only when queued again.
-                                    var result2 = JObject.Parse(check.Response);
-                                    if (result2 is JObject r)
+                                    var reply = JObject.Parse(check.Response);
+                                    if (reply is JObject r)
                                     {
                                         // Found error response
                                         var jResult = r.ToObject<ErrorResponse>();

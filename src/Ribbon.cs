@@ -308,8 +308,8 @@ namespace OutlookAddIn1
         Selection selection = explorer.Selection;
         if (selection != null && selection.Count > 0)
         {
-          dynamic mcSelectedItem = selection[1];
-          return mcSelectedItem;
+          dynamic selectedItem = selection[1];
+          return selectedItem;
         }
         // The explorer is released only on the path where there is no selection.
         Marshal.ReleaseComObject(explorer);
@@ -322,13 +322,13 @@ namespace OutlookAddIn1
       Inspector inspector = Globals.ThisAddIn.Application.ActiveInspector();
       if (inspector != null)
       {
-        object objb = inspector.CurrentItem;
+        object currentItem = inspector.CurrentItem;
         // The item is tested against _MailItem so that inspectors showing other item types such as
         // appointments or contacts return null.
-        if (objb is _MailItem)
+        if (currentItem is _MailItem)
         {
-          dynamic TheMailItem = objb;
-          return TheMailItem;
+          dynamic mailItem = currentItem;
+          return mailItem;
         }
       }
       return null;

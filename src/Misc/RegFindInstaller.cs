@@ -9,7 +9,7 @@ namespace OutlookAddIn1.Misc
 
         // What is the name of the product that we are looking for
         const string regValueDisplayName = @"DisplayName";
-        const string valueIndentifire = @"GalteRexNewOutlookAddin";
+        const string valueIdentifier = @"GalteRexNewOutlookAddin";
 
         // How we get the version number
         const string regValueDisplayVersion = @"DisplayVersion";
@@ -37,7 +37,7 @@ namespace OutlookAddIn1.Misc
                         if (displayName != null)
                         {
                             // The comparison is exact and case-sensitive.
-                            if (displayName.ToString() == valueIndentifire)
+                            if (displayName.ToString() == valueIdentifier)
                             {
                                 object version = subkey.GetValue(regValueDisplayVersion);
                                 if (version != null)
