@@ -39,7 +39,7 @@ namespace OutlookAddIn1
                     action.Invoke(param);
                 }
                 catch (TaskCanceledException) { }
-            }); ; ;
+            });
         }
     }
 }

@@ -118,7 +118,6 @@ namespace OutlookAddIn1
         {
             if (banner != null)
             {
-                var _assm = System.Reflection.Assembly.GetExecutingAssembly();
                 var ctrl = banner.Controls.Find("textEncryptionState", true);
                 // Find returns an empty array rather than null, so ctrl[0] throws when the control
                 // is missing.
@@ -213,7 +212,7 @@ namespace OutlookAddIn1
                 if (index != -1)
                 {
                     accountAddress = address.Substring(0, index);
-                    accountAddress += address.Substring(index + aliaspart.Count());
+                    accountAddress += address.Substring(index + aliaspart.Length);
                 }
 
                 return true;

@@ -506,7 +506,7 @@ namespace OutlookAddIn1
                                 if (_recipientMgr.Changed(lst)) {
                                     _fs.Log.InfoFormat("INLINE recips changed. Recips are {0}", string.Join(", ", lst.ToArray()));
                                     // We are using this construct to avoid the annoying Thread.CurrentCulture warning.
-                                    Task<int> x = Task.Run(async () => {
+                                    Task.Run(async () => {
                                         // This wasn't catching with try/catch, so we will do it here.
                                         return await _memberChecker.ProcessEmails(lst);
                                     });
@@ -556,7 +556,7 @@ namespace OutlookAddIn1
                                 _memberChecker.ClearQueues();
                                 using (RequestMgr g = new RequestMgr()) {
                                     // We are using this construct to avoid the annoying Thread.CurrentCulture warning.
-                                    Task<int> x = Task.Run(async () => {
+                                    Task.Run(async () => {
                                         // This wasn't catching with try/catch, so we will do it here.
                                         return await _memberChecker.ProcessEmails(lst);
                                     });
@@ -973,7 +973,7 @@ namespace OutlookAddIn1
                     // Case-insensitive check after trimming: "  RE: hi" is a reply, "Fwd: Re: hi"
                     // is not.
                     subject = subject.ToLower().Trim();
-                    if (subject.IndexOf("re:") == 0) {
+                    if (subject.IndexOf(Global.replyPrefix) == 0) {
                         return true;
                     }
                 }
@@ -1006,7 +1006,7 @@ namespace OutlookAddIn1
                 _recipientCount = lst.Count;
                 using (RequestMgr g = new RequestMgr()) {
                     // We are using this construct to avoid the annoying Thread.CurrentCulture warning.
-                    Task<int> x = Task.Run(async () => {
+                    Task.Run(async () => {
                         // This wasn't catching with try/catch, so we will do it here.
                         return await _memberChecker.ProcessEmails(lst);
                     });

@@ -213,7 +213,6 @@ namespace OutlookAddIn1
         /// <returns></returns>
         private async Task<int> HandleQueue(List<string> emails)
         {
-            var r = new List<string>();
             // _members is keyed by the lower-case form, so recipients are compared in that form.
             emails = emails.Select(e => e.ToLower()).ToList();
 
@@ -298,7 +297,6 @@ namespace OutlookAddIn1
         public async Task EmailProcessor(CancellationToken token, NonMembers cb)
         {
             _log.Info("Enter MemberChecker.EmailProcessor");
-            var result = new List<string>();
             var emails = new List<string>();
 
             //
@@ -516,8 +514,6 @@ namespace OutlookAddIn1
         /// <returns></returns>
         public Task<int> UpdateNonMembers()
         {
-            var s = _members.Where(x => x.Value == UserState.NonMember).Select(x => x.Key);
-            var firstMember = _members.Where(x => x.Value == UserState.Member).Select(x => x.Key).FirstOrDefault();
             try
             {
                 _log.Info("*******************");

@@ -53,7 +53,6 @@ namespace OutlookAddIn1
                     {
                         _fs.Log.InfoFormat($"Found auto response. Dumping message = {s}");
                     }
-                    var x = re.GetType();
                     Outlook.AddressEntry ae = re.AddressEntry;
                     if (ae != null)
                     {

@@ -64,8 +64,6 @@ namespace OutlookAddIn1
     /// </summary>
     public string GetCustomUI(string ribbonID)
     {
-      string ribbonXml = String.Empty;
-
       if (ribbonID == "Microsoft.Outlook.Mail.Compose")
       {
         return GetResourceText("OutlookAddIn1.compose.xml");
@@ -76,7 +74,7 @@ namespace OutlookAddIn1
         return GetResourceText("OutlookAddIn1.explorer.xml");
       }
 
-      return ribbonXml;
+      return String.Empty;
     }
 
     #endregion
@@ -153,8 +151,6 @@ namespace OutlookAddIn1
     /// </summary>
     public string GetText(IRibbonControl control)
     {
-      string txt = String.Empty;
-
       if (control.Id == "galterex_211")
       {
         
@@ -184,7 +180,7 @@ namespace OutlookAddIn1
           return text;
         }
       }
-      return txt;
+      return String.Empty;
     }
 
     public bool GetVisible(IRibbonControl control)
@@ -197,8 +193,6 @@ namespace OutlookAddIn1
     /// </summary>
     public bool GetEnabled(IRibbonControl control)
     {
-      string text = String.Empty;
-
       if (control.Id == "galterex_211")
       {
         
@@ -232,7 +226,6 @@ namespace OutlookAddIn1
     {
       if (control.Id == "galterex_211")
       {
-        string text = Global.EncryptionOnButtonText;
         // The inspector wrapper is looked up directly by the active inspector, and the item is not
         // used here. A miss does nothing.
         Inspector inspector = Globals.ThisAddIn.Application.ActiveInspector();

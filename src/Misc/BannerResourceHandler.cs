@@ -37,13 +37,6 @@ namespace OutlookAddIn1.Misc
       {
         if (banner != null)
         {
-          var assembly = Assembly.GetExecutingAssembly();
-
-          foreach (var name in Assembly.GetCallingAssembly().GetManifestResourceNames())
-          {
-          }
-          var blah = assembly.GetManifestResourceNames();
-
           if (encryptedState)
           {
             _log.Info("SetBannerState. _galterexMailboxSelected");
@@ -56,10 +49,9 @@ namespace OutlookAddIn1.Misc
           else
           {
             _log.Info("SetBannerState. _galterexMailboxSelected is false");
-            blah = assembly.GetManifestResourceNames();
             SetBannerIcon(banner, "OutlookAddIn1.Images.MessageNotEncrypted_ICON.jpg", "pictureBox1");
             SetBannerIcon(banner, "OutlookAddIn1.Images.MessageNotEncrypted_TEXT.jpg", "pictureBox2");
-            SetBannerBackgroundColor(banner, Global.UnencryptedTextBackgroundColorRgb);
+            SetBannerBackgroundColor(banner, Global.UnencryptedBackgroundColor);
           }
         }
       }
@@ -80,8 +72,6 @@ namespace OutlookAddIn1.Misc
 
       if (banner != null)
       {
-
-        var assembly = Assembly.GetExecutingAssembly();
         var ctrls = banner.Controls.Find("textEncryptionState", true);
 
         // Find never returns null. ctrls[0] therefore needs a control with that name to exist, or
@@ -219,8 +209,6 @@ namespace OutlookAddIn1.Misc
 
       if (banner != null)
       {
-
-        var assembly = Assembly.GetExecutingAssembly();
         if (banner.InvokeRequired)
         {
           Action safeWrite = delegate { WriteSafeBackgroundColor(clr); };

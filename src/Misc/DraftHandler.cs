@@ -55,11 +55,9 @@ namespace OutlookAddIn1.Misc
 
         private void HandleDraft()
         {
-            string uniqueId;
             // TryPop can still fail when the stack emptied after the IsEmpty check, for example
             // when two ticks overlap.
-            bool result = _gDraftStack.TryPop(out uniqueId);
-            if (result)
+            if (_gDraftStack.TryPop(out string uniqueId))
             {
                 CleanSentDraftItems(uniqueId);
             }
@@ -132,8 +130,6 @@ namespace OutlookAddIn1.Misc
                 //Get access to the deleted folder
                 store = mapiFolder.Store;
                 deletedItemsFolder = store.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
-                // folderPath is never read.
-                string folderPath = deletedItemsFolder.Name;
 
                 //Change the subject to something really unique
                 mailItem.Subject = "DeleteMe";
@@ -303,7 +299,7 @@ namespace OutlookAddIn1.Misc
         {
             if (account == null) return false;
             MapiInfo mapiInfo = new MapiInfo();
-            long port = (long)mapiInfo.GetPort(account);
+            long port = mapiInfo.GetPort(account);
             return (port > 0);
         }
     }

@@ -44,13 +44,11 @@ namespace OutlookAddIn1.Misc
                 var st = new StackTrace(e, true);
                 var frame = st.GetFrame(0);
                 var line = frame.GetFileLineNumber();
-                var _message = e.Message;
-                var _stackTrace = e.StackTrace;
-                var _method = frame.GetMethod();
+                var method = frame.GetMethod();
 
                 _fs.Log.ErrorFormat(
                    "Keywords construction = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}",
-                    e, _message, _method, line, _stackTrace);
+                    e, e.Message, method, line, e.StackTrace);
             }
         }
 

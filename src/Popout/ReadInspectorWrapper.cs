@@ -68,7 +68,7 @@ namespace OutlookAddIn1.Popout
       _fs.Log.Info("Read Inspct: Enter Control_SizeChanged.");
       if (_taskPane != null)
       {
-        System.Windows.Forms.Screen myScreen = System.Windows.Forms.Screen.PrimaryScreen; ;
+        System.Windows.Forms.Screen myScreen = System.Windows.Forms.Screen.PrimaryScreen;
         // Ratio of physical primary-screen pixels to WPF device-independent units. Example: 1440 /
         // 960 = 1.5, so PaneHeight 40 becomes 60 px.
         double screenScaling = myScreen.Bounds.Height / System.Windows.SystemParameters.PrimaryScreenHeight;
