@@ -19,7 +19,7 @@ namespace OutlookAddIn1
         /// Set when any loaded account's port equals Global._configuredPort.
         /// </summary>
         public readonly bool galterexAccountPresent = false;
-        readonly OutlookAddIn1.Misc.FastLogger _fs = new Misc.FastLogger();
+        readonly OutlookAddIn1.Misc.FastLogger _logger = new Misc.FastLogger();
         //  Initialize the account manager by grabbing all the mapi accounts and loading them.
 
 
@@ -27,7 +27,7 @@ namespace OutlookAddIn1
         public AcctMgr(Microsoft.Office.Interop.Outlook._NameSpace ns)
         {
 
-            _fs.Log.Info("AcctMgr constuctor add-in initialization...");
+            _logger.Log.Info("AcctMgr constuctor add-in initialization...");
             try
             {
                 // A null namespace leaves the list empty, so every lookup below returns false or
@@ -78,7 +78,7 @@ namespace OutlookAddIn1
                 System.Diagnostics.StackFrame currentStackFrame = currentStackTrace.GetFrame(0);
                 int currentLineNumber = currentStackFrame.GetFileLineNumber();
                 System.Reflection.MethodBase callingMethodInformation = currentStackFrame.GetMethod();
-                _fs.Log.ErrorFormat("AcctMgr = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", ex, ex.Message, callingMethodInformation, currentLineNumber, ex.StackTrace);
+                _logger.Log.ErrorFormat("AcctMgr = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", ex, ex.Message, callingMethodInformation, currentLineNumber, ex.StackTrace);
             }
         }
 

@@ -12,7 +12,7 @@ namespace OutlookAddIn1
         /// </summary>
         public InlineWrapper(Explorer explorer, MailItem item)
         {
-            _fs = new FastLogger();
+            _logger = new FastLogger();
             _item = item;
             _explorer = explorer;
             _entryId = item.EntryID;

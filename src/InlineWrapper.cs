@@ -39,7 +39,7 @@ namespace OutlookAddIn1
         bool _initRibbon = false;
         bool _inhibitRecipientCallback = false;
         RecipientMgr _recipientMgr;
-        FastLogger _fs;
+        FastLogger _logger;
         Microsoft.Office.Tools.CustomTaskPane _taskPane;
 
         string _lastNonMemberString;
@@ -147,7 +147,7 @@ namespace OutlookAddIn1
                     // replace the id first written to the draft.
                     if (String.IsNullOrEmpty(xHeader)) {
                         // Add header
-                        _fs.Log.Info("Inline wrapper! Set item with x-header id of " + _userDeleteid);
+                        _logger.Log.Info("Inline wrapper! Set item with x-header id of " + _userDeleteid);
                         // The id is stamped on the draft so it can be matched for deletion after
                         // the message is sent.
                         Global._mapi.SetHeader(_item, _userDeleteid);
@@ -185,7 +185,7 @@ namespace OutlookAddIn1
                     Global._mapi.RemoveHeader(_item);
                     // Push our item on our queue so the draft handler can delete it later.
                     if (!DraftHandler._gDraftStack.Contains(header)) {
-                        _fs.Log.Info("Inline wrapper! Pushing x-header id of " + header + ", for deletion");
+                        _logger.Log.Info("Inline wrapper! Pushing x-header id of " + header + ", for deletion");
                         DraftHandler._gDraftStack.Push(header);
                     }
                 }
@@ -260,7 +260,7 @@ namespace OutlookAddIn1
                 // Encryption off and no second account to switch to means there is nothing to warn
                 // about.
                 if (!_encryptionOn && !_canToggleAccounts) {
-                    _fs.Log.Info("\nINLINE OnCheckRecipients = encryption off - can't toggle ");
+                    _logger.Log.Info("\nINLINE OnCheckRecipients = encryption off - can't toggle ");
                     // Hide our window/banner
                     Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                 } else {
@@ -269,7 +269,7 @@ namespace OutlookAddIn1
                     if ((_memberChecker.NumberOfGalterexMembers > 0 && _autoEnabled && !_encryptionOn)
                         || (_keywordHit && _autoEnabled && !_encryptionOn)) {
 
-                        _fs.Log.Info("INLINE FormatCustomWindow #3");
+                        _logger.Log.Info("INLINE FormatCustomWindow #3");
                         // Cleared before toggling so the next tick, which will see encryption on,
                         // cannot enter this branch a second time for the same keyword or member
                         // hit.
@@ -290,7 +290,7 @@ namespace OutlookAddIn1
                         Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, result, _lastNonMemberCount);
 
                     } else if (!this._encryptionOn) {
-                        _fs.Log.Info("\nINLINE OnCheckRecipients - encryption off ");
+                        _logger.Log.Info("\nINLINE OnCheckRecipients - encryption off ");
                         if (_canToggleAccounts)
                             SetSendingAccount();
                         // Hide our window/banner
@@ -306,7 +306,7 @@ namespace OutlookAddIn1
                             // parameter shadows the field of the same name, so the field must be
                             // read as this._encryptionState there.
                             if (changed = StateChange(_encryptionOn, controlNonMemberCount, _memberChecker.NumberOfNonMembers, _recipientCount, _memberChecker.MemberCount)) {
-                                _fs.Log.InfoFormat("\nINLINE OnCheckRecipients - State Change. Encrypt = {0} \nControlNonCount = {1} Cache Non Count = {2} \nRecip Count = {3} CacheTotalCount = {4}", _encryptionOn, controlNonMemberCount, _memberChecker.NumberOfNonMembers, _recipientCount, _memberChecker.MemberCount);
+                                _logger.Log.InfoFormat("\nINLINE OnCheckRecipients - State Change. Encrypt = {0} \nControlNonCount = {1} Cache Non Count = {2} \nRecip Count = {3} CacheTotalCount = {4}", _encryptionOn, controlNonMemberCount, _memberChecker.NumberOfNonMembers, _recipientCount, _memberChecker.MemberCount);
                             }
 
                             // Another hack. If there are no NonMembers, the CustomWindow can sometimes continue to display the last nonmember list.
@@ -317,12 +317,12 @@ namespace OutlookAddIn1
 
                                 if (this._memberChecker.NumberOfNonMembers == 0) {
                                     if (changed)
-                                        _fs.Log.Info("\nINLINE Nonmembers = 0, hidding custom window");
+                                        _logger.Log.Info("\nINLINE Nonmembers = 0, hidding custom window");
                                     _lastNonMemberCount = 0;
                                     Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                                 } else {
                                     if (changed)
-                                        _fs.Log.Info("\nINLINE Setting non-member window");
+                                        _logger.Log.Info("\nINLINE Setting non-member window");
                                     _lastNonMemberCount = this._memberChecker.NumberOfNonMembers;
                                     var cachedResult = await _memberChecker.GetCurrentNonMembers();
                                     Global._customWindow.ShowNonMemberWindow(true, active, _explorerWindowHandle);
@@ -337,7 +337,7 @@ namespace OutlookAddIn1
                                 // result is not marked Ignore.
                                 if (string.IsNullOrEmpty(data.NonMembers) && !data.Ignore) {
                                     if (changed)
-                                        _fs.Log.Info("\nINLINE hode custom window - no cache members");
+                                        _logger.Log.Info("\nINLINE hode custom window - no cache members");
                                     Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                                 } else {
                                     _lastNonMemberCount = data.NonMemberCount;
@@ -348,7 +348,7 @@ namespace OutlookAddIn1
                                     if (_recipientCount != data.TotalCount) {
                                         Debug.WriteLine(string.Format("Recipcount does not equal Total Count!\r\n\tRecipCount = {0}\r\n\tTotalCount = {1}", _recipientCount, data.TotalCount));
                                         if (changed)
-                                            _fs.Log.Info("\nINLINE count descrepency, refresh cache members");
+                                            _logger.Log.Info("\nINLINE count descrepency, refresh cache members");
                                         try {
                                             await GenerateRecipCheck();
                                         } catch (Exception w) {
@@ -357,7 +357,7 @@ namespace OutlookAddIn1
                                       
                                     } else {
                                         if (changed)
-                                            _fs.Log.Info("\nINLINE count satisfied");
+                                            _logger.Log.Info("\nINLINE count satisfied");
                                         Global._customWindow.ShowNonMemberWindow(true, active, _explorerWindowHandle);
                                         Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, data.NonMembers, data.NonMemberCount);
                                     }
@@ -374,7 +374,7 @@ namespace OutlookAddIn1
                 int line = frame.GetFileLineNumber();
                 var t = frame.GetMethod();
 
-                _fs.Log.ErrorFormat("OnCheckRecipients  --- InlineWrapper = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", x, x.Message, t, line , x.StackTrace);
+                _logger.Log.ErrorFormat("OnCheckRecipients  --- InlineWrapper = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", x, x.Message, t, line , x.StackTrace);
             }
         }
 
@@ -400,7 +400,7 @@ namespace OutlookAddIn1
                 int line = frame.GetFileLineNumber();
                 var method = frame.GetMethod();
 
-                _fs.Log.ErrorFormat("INLINE GenerateRecipCheck  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
+                _logger.Log.ErrorFormat("INLINE GenerateRecipCheck  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
 
                 if (_encryptionOn)
                     FormatCustomWindow("INLINE INVALID RECIPIENTS DETECTED - check your email addresses", true);
@@ -504,7 +504,7 @@ namespace OutlookAddIn1
                                 // so repeated To/Cc/Bcc notifications with the same names cost
                                 // nothing.
                                 if (_recipientMgr.Changed(lst)) {
-                                    _fs.Log.InfoFormat("INLINE recips changed. Recips are {0}", string.Join(", ", lst.ToArray()));
+                                    _logger.Log.InfoFormat("INLINE recips changed. Recips are {0}", string.Join(", ", lst.ToArray()));
                                     // We are using this construct to avoid the annoying Thread.CurrentCulture warning.
                                     Task.Run(async () => {
                                         // This wasn't catching with try/catch, so we will do it here.
@@ -518,7 +518,7 @@ namespace OutlookAddIn1
                             int line = frame.GetFileLineNumber();
                             var method = frame.GetMethod();
 
-                            _fs.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
+                            _logger.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
 
                             if (_encryptionOn)
                                 FormatCustomWindow("INLINE INVALID RECIPIENTS DETECTED - check your email addresses", true);
@@ -567,7 +567,7 @@ namespace OutlookAddIn1
                                 int line = frame.GetFileLineNumber();
                                 var method = frame.GetMethod();
 
-                                _fs.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
+                                _logger.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
 
                                 if (_encryptionOn)
                                     FormatCustomWindow("INLINE INVALID RECIPIENTS DETECTED - check your email addresses", true);
@@ -650,7 +650,7 @@ namespace OutlookAddIn1
         }
 
         private async void FormatCustomWindow(string s, bool encryptedMembersPresent) {
-            _fs.Log.Info("INLINE FormatCustomWindow ENTER");
+            _logger.Log.Info("INLINE FormatCustomWindow ENTER");
 
             if (_discarded) return;
 
@@ -660,21 +660,21 @@ namespace OutlookAddIn1
             }
             CanAccountToggle();
             if (_encryptionOn == false && _canToggleAccounts == false) {
-                _fs.Log.Info("INLINE FormatCustomWindow #1");
+                _logger.Log.Info("INLINE FormatCustomWindow #1");
                 // No extra work - this account is not enabled for encryption toggles
                 // Hide our window/banner
                 Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
             } else {
                 // Ok first, what if we're the sending account and we have NO non-members?
                 if (_encryptionOn == true && string.IsNullOrEmpty(s)) {
-                    _fs.Log.Info("INLINE FormatCustomWindow #2");
-                    _fs.Log.Info("\n\nFormatCustomWindow  encryption is on and we do not have non members\n");
+                    _logger.Log.Info("INLINE FormatCustomWindow #2");
+                    _logger.Log.Info("\n\nFormatCustomWindow  encryption is on and we do not have non members\n");
 
                     // ConfigureAwait(false) lets everything after this await, including the window
                     // calls, run on a pool thread rather than the caller's thread.
                     string nonMemberNonBlock = await _memberChecker.GetCurrentNonMembers().ConfigureAwait(false);
                     if (!string.IsNullOrEmpty(nonMemberNonBlock)) {
-                        _fs.Log.Info("\n\nInline FormatCustomWindow  doing recheck\n");
+                        _logger.Log.Info("\n\nInline FormatCustomWindow  doing recheck\n");
                         _lastNonMemberString = nonMemberNonBlock;
                         // The non-member string is separated by ';' (or ','), so "a@x; b@y" gives
                         // a count of 2. An empty entry from a trailing separator is counted too.
@@ -687,14 +687,14 @@ namespace OutlookAddIn1
                         Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                     }
                 } else if (encryptedMembersPresent == true && _autoEnabled == true && _encryptionOn == false) {
-                    _fs.Log.Info("INLINE FormatCustomWindow #3");
+                    _logger.Log.Info("INLINE FormatCustomWindow #3");
                     ToggleButtonState(false);
                     if (_canToggleAccounts)
                         SetSendingAccount();
 
                     if (string.IsNullOrEmpty(s)) {
                         // Set non-member display only
-                        _fs.Log.InfoFormat("Inline FormatCustomWindow Hiding encryptedMembersPresent = {0} _autoEnabled = {1} _encryptionOn = {2}", encryptedMembersPresent, _autoEnabled, _encryptionOn);
+                        _logger.Log.InfoFormat("Inline FormatCustomWindow Hiding encryptedMembersPresent = {0} _autoEnabled = {1} _encryptionOn = {2}", encryptedMembersPresent, _autoEnabled, _encryptionOn);
                         // Hide our window/banner
                         Global._customWindow.HideNonMemberWindow(true, active, _explorerWindowHandle);
                     } else {
@@ -703,13 +703,13 @@ namespace OutlookAddIn1
                         Global._customWindow.SetMemberText(true, active, _explorerWindowHandle, s, arrayByTag.Count);
                     }
                 } else if (_encryptionOn == true) {
-                    _fs.Log.Info("INLINE FormatCustomWindow #4");
+                    _logger.Log.Info("INLINE FormatCustomWindow #4");
                     _lastNonMemberString = s;
                     if (_canToggleAccounts)
                         SetSendingAccount();
 
                     if (string.IsNullOrEmpty(s)) {
-                        _fs.Log.Info("INLINE FormatCustomWindow #5");
+                        _logger.Log.Info("INLINE FormatCustomWindow #5");
                         // Member results that do not cover every recipient mean some are still
                         // unchecked, so the check is run again for all of them.
                         if (_memberChecker.MemberCount != _item.Recipients.Count) {
@@ -732,7 +732,7 @@ namespace OutlookAddIn1
                                 int line = frame.GetFileLineNumber();
                                 var method = frame.GetMethod();
 
-                                _fs.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
+                                _logger.Log.ErrorFormat("INLINE GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line, e.StackTrace);
 
                                 // Runs only while encryption is on, so this recursive call goes to
                                 // the encrypted branch and does not recurse further through this
@@ -745,7 +745,7 @@ namespace OutlookAddIn1
                             }
                         }
                     } else {
-                        _fs.Log.Info("INLINE FormatCustomWindow #6");
+                        _logger.Log.Info("INLINE FormatCustomWindow #6");
                         string nonMemberNonBlock = await _memberChecker.GetCurrentNonMembers().ConfigureAwait(false);
                         if (string.IsNullOrEmpty(nonMemberNonBlock)) {
                             // Hide our window/banner
@@ -758,7 +758,7 @@ namespace OutlookAddIn1
                     }
                 } else if (_encryptionOn == false) {
                     // If we're here we should reset the button. Otherwise, if we type something a little later then it kicks in.
-                        _fs.Log.Info("INLINE FormatCustomWindow #7");
+                        _logger.Log.Info("INLINE FormatCustomWindow #7");
                     if (_canToggleAccounts)
                         SetSendingAccount();
                     // Hide our window/banner
@@ -769,7 +769,7 @@ namespace OutlookAddIn1
 
         // For when we're changing recips and text is already entered.
         public int NonMembersFor(string nonMembers, bool encryptedMembersPresent) {
-            _fs.Log.InfoFormat("\nINLINE NonMembersFor enter non-members = {0}  encrypt members = {1} inhibit = {2}", nonMembers, encryptedMembersPresent, _inhibitRecipientCallback);
+            _logger.Log.InfoFormat("\nINLINE NonMembersFor enter non-members = {0}  encrypt members = {1} inhibit = {2}", nonMembers, encryptedMembersPresent, _inhibitRecipientCallback);
 
             // While inhibited, membership answers only hide the banner; HandleInlineResponse lifts
             // the inhibit.
@@ -815,7 +815,7 @@ namespace OutlookAddIn1
             if (_taskPane != null) {
                 BannerPaneControl ctrl = _taskPane.Control as BannerPaneControl;
                 if (ctrl != null) {
-                    _fs.Log.InfoFormat("\nINLINE SetPaneMode() _galterexSelected = {0}", _galterexSelected);
+                    _logger.Log.InfoFormat("\nINLINE SetPaneMode() _galterexSelected = {0}", _galterexSelected);
                     _bannerHandler.SetBannerState(_galterexSelected, ctrl);
                 }
             }
@@ -825,7 +825,7 @@ namespace OutlookAddIn1
             if (_taskPane != null) {
                 BannerPaneControl ctrl = _taskPane.Control as BannerPaneControl;
                 if (ctrl != null) {
-                    _fs.Log.InfoFormat("\nINLINE SetBanner() _encryptionOn = {0}", _encryptionOn);
+                    _logger.Log.InfoFormat("\nINLINE SetBanner() _encryptionOn = {0}", _encryptionOn);
                     _bannerHandler.SetBannerState(_encryptionOn, ctrl);
                 }
             }
@@ -904,7 +904,7 @@ namespace OutlookAddIn1
             // Waits one timer interval with the timer stopped before flipping, so no check tick
             // runs in between.
             await System.Threading.Tasks.Task.Delay((int)Global.NonMemberTimerDuration);
-            _fs.Log.InfoFormat("INLINE: Inspector ToggleButtonState  from button  = {0}  auto enabled {1}", fromButtonClick, _autoEnabled);
+            _logger.Log.InfoFormat("INLINE: Inspector ToggleButtonState  from button  = {0}  auto enabled {1}", fromButtonClick, _autoEnabled);
             _encryptionOn = !_encryptionOn;
             if (_encryptionOn == false) {
                 // Clear out our recip check stuffs.
@@ -933,7 +933,7 @@ namespace OutlookAddIn1
                         int line = frame.GetFileLineNumber();
                         var method = frame.GetMethod();
 
-                        _fs.Log.ErrorFormat("GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
+                        _logger.Log.ErrorFormat("GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
 
                         if (_encryptionOn)
                             FormatCustomWindow("INVALID RECIPIENTS DETECTED - check your email addresses", true);
@@ -1017,7 +1017,7 @@ namespace OutlookAddIn1
                 int line = frame.GetFileLineNumber();
                 var method = frame.GetMethod();
 
-                _fs.Log.ErrorFormat("GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
+                _logger.Log.ErrorFormat("GetRecipients  = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", e, e.Message, method, line , e.StackTrace);
 
                 if (_encryptionOn)
                     FormatCustomWindow("INVALID RECIPIENTS DETECTED - check your email addresses", true);

@@ -16,7 +16,7 @@ namespace OutlookAddIn1
         /// <summary>
         /// An instance of the fastlogger used for Outlook event logging.
         /// </summary>
-        private FastLogger _fs = new FastLogger();
+        private FastLogger _logger = new FastLogger();
 
         /// <summary>
         /// The default RecipientDecode class constructor.
@@ -51,7 +51,7 @@ namespace OutlookAddIn1
                     var s = re.AutoResponse;
                     if (!string.IsNullOrEmpty(s))
                     {
-                        _fs.Log.InfoFormat($"Found auto response. Dumping message = {s}");
+                        _logger.Log.InfoFormat($"Found auto response. Dumping message = {s}");
                     }
                     Outlook.AddressEntry ae = re.AddressEntry;
                     if (ae != null)
@@ -69,7 +69,7 @@ namespace OutlookAddIn1
                             var frame = st.GetFrame(0);
                             var line = frame.GetFileLineNumber();
                             var method = frame.GetMethod();
-                            _fs.Log.ErrorFormat($"GetRecipients error = {ex}  Error message = {ex.Message}" +
+                            _logger.Log.ErrorFormat($"GetRecipients error = {ex}  Error message = {ex.Message}" +
                                    $" Method = {method} Line Number = {line}" +
                                    $"  Stack = {ex.StackTrace}");
                             

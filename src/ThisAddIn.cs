@@ -13,7 +13,7 @@ namespace OutlookAddIn1
     public partial class ThisAddIn
     {
         internal bool _inlineActive;
-        private readonly FastLogger _fs = new FastLogger();
+        private readonly FastLogger _logger = new FastLogger();
         private readonly List<ReadInspectorWrapper> _readWrappers = new List<ReadInspectorWrapper>();
         private DraftHandler _draftHandler;
         private Explorer _explorer;
@@ -40,7 +40,7 @@ namespace OutlookAddIn1
             }
             catch (Exception ex)
             {
-                _fs.Log.ErrorFormat("Cache clean-up skipped. Error message = {0}", ex.Message);
+                _logger.Log.ErrorFormat("Cache clean-up skipped. Error message = {0}", ex.Message);
             }
 
             Application.Inspectors.NewInspector += Inspectors_NewInspector;
@@ -74,7 +74,7 @@ namespace OutlookAddIn1
             }
             catch (Exception ex)
             {
-                _fs.Log.InfoFormat("Settings file not read, defaults kept. Error message = {0}", ex.Message);
+                _logger.Log.InfoFormat("Settings file not read, defaults kept. Error message = {0}", ex.Message);
             }
             Global.AutoEnabled = config.AutoEncrypt;
             Global.DaemonPort = config.CommunicationPort;

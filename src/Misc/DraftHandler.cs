@@ -17,7 +17,7 @@ namespace OutlookAddIn1.Misc
     public class DraftHandler
     {
         private readonly Application _application;
-        private readonly FastLogger _fs = new FastLogger();
+        private readonly FastLogger _logger = new FastLogger();
         private List<MAPIFolder> _draftFolderList = new List<MAPIFolder>();
         private List<MAPIFolder> _deletedItemsFolderList = new List<MAPIFolder>();
         private List<Items> _draftItems = new List<Items>();
@@ -150,11 +150,11 @@ namespace OutlookAddIn1.Misc
 
                 Marshal.ReleaseComObject(foundMailItem);
                 foundMailItem = null;
-                _fs.Log.Info($"Safe delete of sent draft item with x-header id of {uniqueId}");
+                _logger.Log.Info($"Safe delete of sent draft item with x-header id of {uniqueId}");
             }
             catch (System.Exception e)
             {
-                _fs.Log.Info($"Exception is draft handler. Exception = {e.Message}");
+                _logger.Log.Info($"Exception is draft handler. Exception = {e.Message}");
             }
             finally
             {
@@ -224,7 +224,7 @@ namespace OutlookAddIn1.Misc
                                         lock (_draftFolderList) _draftFolderList.Add(olFolder);
                                         // account is non-null here because IsAccountEncrypted
                                         // returns false for null.
-                                        _fs.Log.Info($"Adding draft folder for account {account.DisplayName} with email address of {account.SmtpAddress}");
+                                        _logger.Log.Info($"Adding draft folder for account {account.DisplayName} with email address of {account.SmtpAddress}");
                                     }
                                     break;
                                 }
@@ -234,7 +234,7 @@ namespace OutlookAddIn1.Misc
                                     // account is null here when no account's delivery store
                                     // matches, and the log line then names no account.
                                     _deletedItemsFolderList.Add(olFolder);
-                                    _fs.Log.Info($"Adding deleted items folder for account {account?.DisplayName} with email address of {account?.SmtpAddress}");
+                                    _logger.Log.Info($"Adding deleted items folder for account {account?.DisplayName} with email address of {account?.SmtpAddress}");
                                     break;
                                 }
                                 default:

@@ -20,7 +20,7 @@ namespace OutlookAddIn1.Misc
     {
         private KeywordJson _keywordJson;
         private bool _keywordFailure;
-        private FastLogger _fs = new FastLogger();
+        private FastLogger _logger = new FastLogger();
 
         public Keywords()
         {
@@ -46,7 +46,7 @@ namespace OutlookAddIn1.Misc
                 var line = frame.GetFileLineNumber();
                 var method = frame.GetMethod();
 
-                _fs.Log.ErrorFormat(
+                _logger.Log.ErrorFormat(
                    "Keywords construction = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}",
                     e, e.Message, method, line, e.StackTrace);
             }

@@ -12,7 +12,7 @@ namespace OutlookAddIn1.Popout
         /// </summary>
         public ReadInspectorWrapper(Inspector inspector)
         {
-            _fs = new FastLogger();
+            _logger = new FastLogger();
             _window = inspector;
             _item = (MailItem)inspector.CurrentItem;
             _taskPane = Globals.ThisAddIn.AddBannerPane(new BannerPaneControl(), inspector);

@@ -33,7 +33,7 @@ namespace OutlookAddIn1.Popout
     private string _startingAccount;
     private RecipientDecode _recipDecode;
     private int _inspectorWindowHandle;
-    private FastLogger _fs;
+    private FastLogger _logger;
     private System.Timers.Timer _timerTaskPaneCloseReset;
     private int _taskPaneHeight;
     private CustomTaskPane _taskPane;
@@ -65,7 +65,7 @@ namespace OutlookAddIn1.Popout
 
     private void Control_SizeChanged(object sender, EventArgs e)
     {
-      _fs.Log.Info("Read Inspct: Enter Control_SizeChanged.");
+      _logger.Log.Info("Read Inspct: Enter Control_SizeChanged.");
       if (_taskPane != null)
       {
         System.Windows.Forms.Screen myScreen = System.Windows.Forms.Screen.PrimaryScreen;
@@ -77,7 +77,7 @@ namespace OutlookAddIn1.Popout
         // it.
         if (_taskPaneHeight != paneHeightPx)
         {
-          _fs.Log.InfoFormat("Read Inspct: Setting new height. height = {0}", paneHeightPx);
+          _logger.Log.InfoFormat("Read Inspct: Setting new height. height = {0}", paneHeightPx);
           _taskPaneHeight = paneHeightPx;
           _taskPane.Height = _taskPaneHeight;
         }
@@ -118,7 +118,7 @@ namespace OutlookAddIn1.Popout
         int line = frame.GetFileLineNumber();
         MethodBase methodBase = frame.GetMethod();
 
-        _fs.Log.ErrorFormat("ReadInspectorWrapper = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", ex, ex.Message, methodBase, line, ex.StackTrace);
+        _logger.Log.ErrorFormat("ReadInspectorWrapper = {0}  Error message = {1} Method = {2} Line Number = {3}  Stack = {4}", ex, ex.Message, methodBase, line, ex.StackTrace);
       }
     }
     #endregion "Form Events"
