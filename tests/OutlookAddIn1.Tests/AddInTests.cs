@@ -11,8 +11,8 @@ using Xunit;
 
 namespace OutlookAddIn1.Tests
 {
-    /// <summary>One test a job, through the add-in as the Outlook stand-in starts it.</summary>
-    public class JobTests
+    /// <summary>What a user does in Outlook, through the add-in as the Outlook stand-in starts it.</summary>
+    public class AddInTests
     {
         private const string Inline = "galterex_212";
         private const string Compose = "galterex_211";
